@@ -49,11 +49,10 @@ namespace ClassLibrary1
                                 MessageBoxDefaultButton.Button1,
                                 MessageBoxOptions.ServiceNotification) == DialogResult.Yes)
                         {
-                            // Waits five seconds before asking the system to restart, so setup can
-                            // finish before shutdown begins.
-                            Thread.Sleep(5000);
-                            // The arguments mean restart ("-r") with a zero-second delay ("-t 0").
-                            System.Diagnostics.Process.Start("shutdown.exe", "-r -t 0");
+                            // Asks the system to restart in five seconds and returns at once, so setup
+                            // can finish before shutdown begins.
+                            // The arguments mean restart ("-r") with a five-second delay ("-t 5").
+                            System.Diagnostics.Process.Start("shutdown.exe", "-r -t 5");
                         }
                     }
                     else
@@ -64,7 +63,7 @@ namespace ClassLibrary1
                         , "InstaShow VS Assist", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification
                         );
                         var dotNetProcess = new Process();
-                        dotNetProcess.StartInfo.FileName = "C:\\Program Files\\InstaShow VS Assist\\dep\\windowsdesktop-runtime-8.0.10-win-x64.exe";
+                        dotNetProcess.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(typeof(Installer1).Assembly.Location), "dep", "windowsdesktop-runtime-8.0.10-win-x64.exe");
                         // The "runas" verb requests elevation, which can bring up a consent
                         // prompt. The installer is started without waiting, so Commit returns
                         // while it may still be running.
@@ -154,7 +153,7 @@ namespace ClassLibrary1
             // The helper is opened through explorer.exe, so it starts as a separate process rather
             // than a child of the setup process.
             dotNetProcess.StartInfo.FileName = "explorer.exe";
-            dotNetProcess.StartInfo.Arguments = "C:\\Program Files\\InstaShow VS Assist\\autoBoot.exe";
+            dotNetProcess.StartInfo.Arguments = Path.Combine(Path.GetDirectoryName(typeof(Installer1).Assembly.Location), "autoBoot.exe");
             dotNetProcess.Start();
         }
         protected override void Dispose(Boolean disposing)

@@ -16,6 +16,7 @@ namespace ClassLibrary1.Tests
         private const string SharedHost = @"HKEY_LOCAL_MACHINE\SOFTWARE\dotnet\Setup\InstalledVersions\x64\sharedhost";
         private const string RuntimeFolder = @"C:\Program Files\dotnet\shared\Microsoft.WindowsDesktop.App\8.0.10";
         private readonly string log = Path.GetTempFileName();
+        private readonly string helper = "explorer.exe " + Path.Combine(Path.GetDirectoryName(typeof(Installer1).Assembly.Location), "autoBoot.exe");
 
         public Installer1Tests()
         {
@@ -55,8 +56,8 @@ namespace ClassLibrary1.Tests
             Registry.SetValue(SharedHost, "Version", "8.0.10");
             Directory.CreateDirectory(RuntimeFolder);
             var lines = Commit(answer, answer == "Yes" ? "shutdown.exe" : "explorer.exe");
-            Assert.Contains(lines, line => line.StartsWith("explorer.exe ") && line.EndsWith("autoBoot.exe"));
-            Assert.Equal(answer == "Yes", lines.Contains("shutdown.exe -r -t 0"));
+            Assert.Contains(helper, lines);
+            Assert.Equal(answer == "Yes", lines.Contains("shutdown.exe -r -t 5"));
             Assert.DoesNotContain(lines, line => line.StartsWith("windowsdesktop"));
         }
 
@@ -69,7 +70,7 @@ namespace ClassLibrary1.Tests
             if (version != null) Registry.SetValue(SharedHost, "Version", version);
             if (folder) Directory.CreateDirectory(RuntimeFolder);
             var lines = Commit("OK", "windowsdesktop-runtime-8.0.10-win-x64.exe");
-            Assert.Contains(lines, line => line.StartsWith("explorer.exe ") && line.EndsWith("autoBoot.exe"));
+            Assert.Contains(helper, lines);
             Assert.Contains("windowsdesktop-runtime-8.0.10-win-x64.exe ", lines);
             Assert.DoesNotContain(lines, line => line.StartsWith("shutdown.exe"));
         }
