@@ -89,11 +89,17 @@ namespace ClassLibrary1.Tests
                 }
             };
             timer.Start();
-            var state = new Hashtable();
-            var installer = new Installer1();
-            installer.Install(state);
-            installer.Commit(state);
-            timer.Stop();
+            try
+            {
+                var state = new Hashtable();
+                var installer = new Installer1();
+                installer.Install(state);
+                installer.Commit(state);
+            }
+            finally
+            {
+                timer.Stop();
+            }
             for (int i = 0; i < 100 && !File.ReadAllLines(log).Any(line => line.StartsWith(awaited + " ")); i++)
                 Thread.Sleep(100);
             return File.ReadAllLines(log);
