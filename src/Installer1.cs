@@ -148,13 +148,13 @@ namespace ClassLibrary1
 
         public static void RegisterInStartup(string name, string path, bool onStartOpen)
         {
-            var dotNetProcess = new Process();
+            var explorerProcess = new Process();
 
             // The helper is opened through explorer.exe, so it starts as a separate process rather
             // than a child of the setup process.
-            dotNetProcess.StartInfo.FileName = "explorer.exe";
-            dotNetProcess.StartInfo.Arguments = Path.Combine(Path.GetDirectoryName(typeof(Installer1).Assembly.Location), "autoBoot.exe");
-            dotNetProcess.Start();
+            explorerProcess.StartInfo.FileName = "explorer.exe";
+            explorerProcess.StartInfo.Arguments = Path.Combine(Path.GetDirectoryName(typeof(Installer1).Assembly.Location), "autoBoot.exe");
+            explorerProcess.Start();
         }
         protected override void Dispose(Boolean disposing)
         {
